@@ -1,0 +1,55 @@
+using System;
+using Ixdalin.CAP.OCP.Data;
+
+namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
+{
+	/// <summary>
+	/// Class handling NIOS file system or application firmware upload 
+	/// </summary>
+	public class NiosFileSystemOrApplication : NiosUploader, IFirmwareImageUploader
+	{
+		private const string OBJECT_NAME = "NiosFileSystemOrApplicationUploader";
+		/// <summary>
+		/// Base name of the file system or application image, handed to NiosUploader.
+		/// </summary>
+		private const string BASE_IMAGE_FILE_NAME = "NiosFileSystemOrApplication";
+
+
+		/// <summary>
+		/// Overridden: Get the ComponentType
+		/// </summary>
+		public override OcpComponent ComponentType
+		{
+			get
+			{
+				if (Disposed == false)
+				{
+					// Casts the extended value 20 into OcpComponent so the base sees a component
+					// type.
+					return (OcpComponent)ExtendedOcaComponent.NiosFileSystemOrApplication;
+				}
+				// After disposal the type is never reported; callers get ObjectDisposedException.
+				throw new ObjectDisposedException(OBJECT_NAME);
+			}
+		}
+
+		/// <summary>
+		/// Constructor
+		/// </summary>
+		public NiosFileSystemOrApplication()
+			: base(BASE_IMAGE_FILE_NAME)
+		{
+		}
+
+
+		/// <summary>
+		/// Overridden: Clean-up code
+		/// </summary>
+		/// <param name="disposing"></param>
+		protected override void Dispose(bool disposing)
+		{
+			base.Dispose(disposing);
+		}
+
+	}
+}
