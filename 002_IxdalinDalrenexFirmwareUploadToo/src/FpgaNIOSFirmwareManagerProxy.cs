@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using Oca.HostInterface.Interfaces;
-using Ixdalin.Dalrenex.FirmwareUploadTool.Upload.Dalrenex;
 using Ixdalin.CAP.OCP.Data;
 using Ixdalin.Dalrenex.Helpers;
 
@@ -37,7 +36,9 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
             Error = 0x0004,
             Initializing = 0x0008,
             Updating = 0x0010,
-            Received = 0x0020
+            Received = 0x0020,
+            ReadyForTransfer = Updating,
+            ImageTransferFinished = Received
         }
 
         /// <summary>
