@@ -221,13 +221,7 @@ namespace Stubs
     /// </summary>
     public void Close(int id)
     {
-      DeviceLink link;
-      lock (m_links)
-      {
-        if (!m_links.Remove(id, out link))
-          return;
-      }
-      link.Close();
+      Take(id)?.Close();
     }
 
     /// <summary>
@@ -246,14 +240,23 @@ namespace Stubs
 
     private void OnLost(int id)
     {
+      DeviceLink link = Take(id);
+      if (link != null)
+      {
+        link.Close();
+        Lost?.Invoke(id);
+      }
+    }
+
+    /// <summary>
+    /// Takes a session out of the table; null when it is not there.
+    /// </summary>
+    private DeviceLink Take(int id)
+    {
       DeviceLink link;
       lock (m_links)
-      {
-        if (!m_links.Remove(id, out link))
-          return;
-      }
-      link.Close();
-      Lost?.Invoke(id);
+        m_links.Remove(id, out link);
+      return link;
     }
   }
 }
