@@ -3,6 +3,7 @@ using System.IO.Hashing;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Example;
@@ -11,7 +12,7 @@ using Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS;
 using Stubs;
 using Xunit;
 
-// One test at a time: TftpServerHelper and the uploaders' discovery flag are static.
+// One test at a time: TftpServerHelper is static.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace UploaderTests
@@ -121,12 +122,72 @@ namespace UploaderTests
       Assert.Null(TftpRead(server, IMAGE_FILE_NAME));
     }
 
+    [Fact]
+    public void UploadWhoseDeviceNeverTurnsOperational_FailsWhenTheWaitEnds()
+    {
+      NiosFPGA uploader = new NiosFPGA();
+      FirmwareUploadStatus status = FirmwareUploadStatus.Starting;
+      uploader.UploadStatus += (sender, e) => status = e.Status;
+      // The device was reconnected but never turned operational, and the 9 minutes are over.
+      SetField(uploader, "m_uploadState", "WaitForStateOperational");
+      SetField(uploader, "m_startOperationalTime", DateTime.Now.AddMinutes(-10));
+      StepToTheEnd(uploader);
+
+      Assert.Equal(FirmwareUploadStatus.Failed, status);
+    }
+
+    [Fact]
+    public void DiscoveryOfAnotherDevice_DoesNotEndTheWaitForTheRestart()
+    {
+      ExampleUploadManager manager = new ExampleUploadManager(FirmwareUploadManagerHelpers.REG_TYPE_OCP, (ushort)m_device.Port);
+      NiosFPGA other = new NiosFPGA { HostOrIpAddress = "other-device" };
+      NiosFPGA uploader = new NiosFPGA { HostOrIpAddress = HOST, Port = m_device.Port };
+      foreach (NiosFPGA each in new[] { other, uploader })
+      {
+        each.SetFirmwareUploadManager(manager);
+        each.ExecuteUploadStep(); // Idle: listens to the manager's discoveries
+      }
+      SetField(uploader, "m_uploadState", "WaitingForResetFinished");
+
+      manager.ReconfirmService("other-device", FirmwareUploadManagerHelpers.REG_TYPE_OCP, "local.");
+      Assert.True(uploader.ExecuteUploadStep());
+      Assert.Equal(0, m_device.Connections);
+
+      manager.ReconfirmService(HOST, FirmwareUploadManagerHelpers.REG_TYPE_OCP, "local.");
+      uploader.ExecuteUploadStep();
+      Assert.False(uploader.ExecuteUploadStep());
+      Assert.Equal(1, m_device.Connections);
+      other.Dispose();
+    }
+
+    [Fact]
+    public void TftpServerThatCannotBind_IsNotKeptAndTheNextStartBinds()
+    {
+      using (UdpClient taken = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+      {
+        Assert.False(TftpServerHelper.StartUsingServer(IPAddress.Loopback, 5, ((IPEndPoint)taken.Client.LocalEndPoint).Port));
+      }
+      Assert.False(TftpServerHelper.AddData(IMAGE_FILE_NAME, m_image));
+
+      Assert.True(TftpServerHelper.StartUsingServer(IPAddress.Loopback, 5, 0));
+      TftpServerHelper.StopUsingServer();
+    }
+
     private FirmwareUploadStatus Upload(IFirmwareImageUploader uploader, string registrationType, byte[] image)
     {
       Task<FirmwareUploadStatus> upload = Task.Run(
         () => Program.Upload(uploader, HOST, (ushort)m_device.Port, registrationType, image, IPAddress.Loopback));
       Assert.True(upload.Wait(UPLOAD_TIME_OUT), "The upload did not end in time.");
       return upload.Result;
+    }
+
+    /// <summary>
+    /// Sets a private field of the state machine, to stand it where a device or the clock would.
+    /// </summary>
+    private static void SetField(NiosUploader uploader, string name, object value)
+    {
+      FieldInfo field = typeof(NiosUploader).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+      field.SetValue(uploader, value is string state ? Enum.Parse(field.FieldType, state) : value);
     }
 
     private static void StepToTheEnd(IFirmwareImageUploader uploader)

@@ -67,6 +67,29 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
           }
 
           m_firmwareManagerProxy = null;
+
+          if (disposing && m_ocpFirmwareManagerProxy != null)
+          {
+            m_ocpFirmwareManagerProxy.Dispose();
+          }
+
+          m_ocpFirmwareManagerProxy = null;
+
+          // An upload disposed before its Finished step also releases its sessions and handlers.
+          if (disposing)
+          {
+            Oca.Ocf.OcaCommandHandlerController.Instance.Disconnect(m_ocaSessionID);
+            Ixdalin.CAP.OCP.OcpCommandHandlerController.Instance.Disconnect(m_ocpSessionID);
+            Ixdalin.CAP.OCP.OcpCommandHandlerController.Instance.ConnectionLost -= OnOcpConnectionLost;
+            Oca.Ocf.OcaCommandHandlerController.Instance.ConnectionLost -= OnOcaConnectionLost;
+            TftpServerHelper.SessionProgress -= OnSessionProgress;
+            TftpServerHelper.SessionFinished -= OnSessionFinished;
+            if (m_firmwareUploadManager != null)
+            {
+              m_firmwareUploadManager.DeviceDiscovered -= OnDeviceDiscovered;
+            }
+            m_dataTransferFinished.Dispose();
+          }
         }
       }
       finally
@@ -665,19 +688,24 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
       }
       else
       {
-        // When the wait expires, only FCS and bootloader components move on to a reset; other
-        // components stay in this state, and nothing else changes the state here.
+        // When the wait expires, FCS and bootloader components move on to a reset; for any other
+        // component the upload has failed.
         if (OcpComponent.FCS_Controller == ComponentType || OcpComponent.Bootloader_NIOS1 == ComponentType)
         {
           m_uploadState = UploadState.Resetting;
+        }
+        else
+        {
+          m_bFailed = true;
+          m_uploadState = UploadState.Finished;
         }
       }
     }
 
     private void Reset()
     {
-      // While a session is still open, the reset only waits 10 s and clears the shared discovery
-      // flag, then returns; the real reset runs only after the connection-lost handler has
+      // While a session is still open, the reset only waits 10 s and clears the discovery flag,
+      // then returns; the real reset runs only after the connection-lost handler has
       // invalidated the session, which ties progress to the device dropping the link.
       if (FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase)
       || FirmwareUploadManagerHelpers.REG_TYPE_OCA_SEC.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
@@ -1198,8 +1226,9 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
 
     private void OnDeviceDiscovered(object sender, DiscoveredDeviceEventArgs e)
     {
-      // Events can arrive after disposal, since the handler is only removed in the Finished step.
-      if (!Disposed)
+      // Only this uploader's device counts; the manager reports every device it discovers.
+      if (!Disposed && (String.Equals(HostOrIpAddress, e.HostName, StringComparison.OrdinalIgnoreCase)
+      || String.Equals(HostOrIpAddress, e.HostIpAddress, StringComparison.OrdinalIgnoreCase)))
       {
         if (e.Added)
         {
@@ -1263,16 +1292,13 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
     private IFirmwareUploadManager m_firmwareUploadManager = null;
 
     /// <summary>
-    /// m_portToUse is static, so every uploader instance shares it; it is only assigned for
-    /// ImageNIOS_1 over OCP, and any other upload passes whatever value the last such upload left
-    /// behind (zero if none ran).
+    /// The TFTP server port; only assigned for ImageNIOS_1 over OCP, zero (any free port) otherwise.
     /// </summary>
-    private static ushort m_portToUse;
+    private ushort m_portToUse;
     /// <summary>
-    /// Static, so a discovery event raised for any device, through any instance's handler, changes
-    /// this flag for every uploader in the process, not just the one whose device restarted.
+    /// Set when this uploader's device is discovered again, cleared when it is removed.
     /// </summary>
-    private static Boolean m_DeviceDiscovered = false;
+    private Boolean m_DeviceDiscovered = false;
     #endregion Member Variables
 
     #region Events
@@ -1413,8 +1439,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
       switch (m_uploadState)
       {
         // The Idle step subscribes the handlers each time it runs, so it must run only once per
-        // instance; the matching OnDeviceDiscovered unsubscription happens in Finished, while the
-        // connection-lost handlers are never removed here.
+        // instance; the matching unsubscriptions happen in Finished.
         case UploadState.Idle:
           // Monitoring of connections :
           // OCP connection handler
@@ -1468,6 +1493,8 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
           {
             m_firmwareUploadManager.DeviceDiscovered -= OnDeviceDiscovered;
           }
+          Ixdalin.CAP.OCP.OcpCommandHandlerController.Instance.ConnectionLost -= OnOcpConnectionLost;
+          Oca.Ocf.OcaCommandHandlerController.Instance.ConnectionLost -= OnOcaConnectionLost;
           Finish();
 
           canHaveMoreSteps = false;

@@ -82,7 +82,8 @@ namespace Ixdalin.Dalrenex.Helpers.Tftp
     }
 
     /// <summary>
-    /// Binds the UDP port and starts serving requests.
+    /// Binds the UDP port and starts serving requests; LocalEndPoint stays null when the port
+    /// cannot be bound.
     /// </summary>
     public void Initialize(int maxHandlers, byte progressInterval)
     {
@@ -90,7 +91,14 @@ namespace Ixdalin.Dalrenex.Helpers.Tftp
       m_progressInterval = progressInterval;
 
       m_socket = new Socket(m_address.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
-      m_socket.Bind(new IPEndPoint(m_address, m_port));
+      try
+      {
+        m_socket.Bind(new IPEndPoint(m_address, m_port));
+      }
+      catch (SocketException)
+      {
+        return;
+      }
       LocalEndPoint = (IPEndPoint)m_socket.LocalEndPoint;
       m_running = true;
 
@@ -119,7 +127,7 @@ namespace Ixdalin.Dalrenex.Helpers.Tftp
     #region Properties
 
     /// <summary>
-    /// The bound end point; null before Initialize.
+    /// The bound end point; null before Initialize, or when it could not bind.
     /// </summary>
     public IPEndPoint LocalEndPoint { get; private set; }
 

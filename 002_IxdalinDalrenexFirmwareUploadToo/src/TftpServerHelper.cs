@@ -72,7 +72,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
 						// initialize
 						m_server.Initialize(MAXIMUM_NUMBER_HANDLERS, progressInterval);
 
-						OcfHostInterface.LogInfo("Started TFTP server on {0}:{1}", localIPAddress, m_server.LocalEndPoint.Port);
+						OcfHostInterface.LogInfo("Started TFTP server on {0}:{1}", localIPAddress, m_server.LocalEndPoint?.Port);
 
 						if (null != ServerEndPoint)
 						{
