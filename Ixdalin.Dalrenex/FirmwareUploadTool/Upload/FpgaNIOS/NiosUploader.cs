@@ -206,10 +206,10 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
         m_ocpFirmwareManagerProxy = new FpgaNIOSFirmwareManagerProxy(m_ocpSessionID);
         // The boot major version is read before the upload starts because it chooses the TFTP port
         // for ImageNIOS_1: version 4 or lower uses 6701, anything above uses 6869.
-        var BootMajorVersion = m_ocpFirmwareManagerProxy.BootMajorVersion;
+        var bootMajorVersion = m_ocpFirmwareManagerProxy.BootMajorVersion;
 
         if (OcpComponent.ImageNIOS_1 == ComponentType) // NIOS1 bootm in NIOS2
-          m_portToUse = (BootMajorVersion <= 4) ? (ushort)6701 : (ushort)6869;
+          m_portToUse = (bootMajorVersion <= 4) ? (ushort)6701 : (ushort)6869;
 
         OcfHostInterface.LogInfo("Starting {0} upload to {1}:{2}", ComponentType, HostOrIpAddress, Port);
 
@@ -582,7 +582,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
     private void WaitforOperational()
     {
       DateTime now = DateTime.Now;
-      double extraProgress = 0;
+      double timeOutReduction = 0;
       if (m_startOperationalTime == DateTime.MinValue)
       { m_startOperationalTime = DateTime.Now; }
       if (OcpComponent.FCS_Controller == ComponentType)
@@ -590,11 +590,11 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
 
         // For FCS_Controller the 9 min limit is cut by 6 min to 3 min (540,000 − 360,000 = 180,000
         // ms).
-        extraProgress = 6 * 60 * 1000; // 6 min
+        timeOutReduction = 6 * 60 * 1000; // 6 min
       }
 
       var spentUpdateTime = now - m_startWaitUpdatingTime;
-      if (spentUpdateTime.TotalMilliseconds <= WAIT_OPERATIONAL_TIME_OUT - extraProgress)
+      if (spentUpdateTime.TotalMilliseconds <= WAIT_OPERATIONAL_TIME_OUT - timeOutReduction)
       {
         spentUpdateTime = now - m_startWaitUpdatingTime;
         var totalTimeDurationMilliSec = spentUpdateTime.TotalMilliseconds;
@@ -604,13 +604,13 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
         {
           // For combined images, progress moves from 90 to 100 over half of the limit; with 9 min,
           // 2 min in gives min(10 × 120,000/270,000, 10) ≈ 4.4, which rounds to 4, for 94 %.
-          updateProgressPercentage = Math.Round(Math.Min((1 - DATA_TRANSPORT_PROGRESS_PART) * 100 * ((now - m_startWaitUpdatingTime).TotalMilliseconds / ((WAIT_OPERATIONAL_TIME_OUT - extraProgress) / 2.0)), (1 - DATA_TRANSPORT_PROGRESS_PART) * 100), 0) + 90;
+          updateProgressPercentage = Math.Round(Math.Min((1 - DATA_TRANSPORT_PROGRESS_PART) * 100 * ((now - m_startWaitUpdatingTime).TotalMilliseconds / ((WAIT_OPERATIONAL_TIME_OUT - timeOutReduction) / 2.0)), (1 - DATA_TRANSPORT_PROGRESS_PART) * 100), 0) + 90;
         }
         else if (OcpComponent.Bootloader_NIOS1 == ComponentType || OcpComponent.FCS_Controller == ComponentType)
         {
           // For the bootloader and FCS, progress climbs to at most 9.5 above 90 (rounded, 99 or
           // 100) over two-thirds of the limit; for FCS, that is 180,000/1.5 = 120,000 ms.
-          updateProgressPercentage = Math.Round(Math.Min((1 - DATA_TRANSPORT_PROGRESS_PART) * 95 * ((now - m_startWaitUpdatingTime).TotalMilliseconds / ((WAIT_OPERATIONAL_TIME_OUT - extraProgress) / 1.5)), (1 - DATA_TRANSPORT_PROGRESS_PART) * 95), 0) + 90;
+          updateProgressPercentage = Math.Round(Math.Min((1 - DATA_TRANSPORT_PROGRESS_PART) * 95 * ((now - m_startWaitUpdatingTime).TotalMilliseconds / ((WAIT_OPERATIONAL_TIME_OUT - timeOutReduction) / 1.5)), (1 - DATA_TRANSPORT_PROGRESS_PART) * 95), 0) + 90;
         }
         // Progress is sent only when the rounded value changes, which keeps repeated polls from
         // flooding listeners.
@@ -622,7 +622,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
       }
 
       var spentReconnectionTime = now - m_startOperationalTime;
-      if (spentReconnectionTime.TotalMilliseconds <= (WAIT_OPERATIONAL_TIME_OUT - extraProgress))
+      if (spentReconnectionTime.TotalMilliseconds <= (WAIT_OPERATIONAL_TIME_OUT - timeOutReduction))
       {
         if (FirmwareUploadManagerHelpers.REG_TYPE_OCP
         .Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
@@ -798,11 +798,11 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
     private void Update_ProgressStatus()
     {
       DateTime now = DateTime.Now;
-      double extraProgress = 0;
+      double timeOutReduction = 0;
 
       if (OcpComponent.FCS_Controller == ComponentType)
       {
-        extraProgress = 6 * 60 * 1000; // 6 min
+        timeOutReduction = 6 * 60 * 1000; // 6 min
       }
 
       var spentUpdateTime = now - m_startWaitUpdatingTime;
@@ -811,13 +811,13 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
 
       if (OcpComponent.Bootloader_NIOS1 == ComponentType || OcpComponent.FCS_Controller == ComponentType)
       {
-        if (totalTimeDurationMilliSec < (WAIT_OPERATIONAL_TIME_OUT - extraProgress))
+        if (totalTimeDurationMilliSec < (WAIT_OPERATIONAL_TIME_OUT - timeOutReduction))
         {
           // Progress runs asymptotically from the transport share towards 94.1 over the limit;
           // once the limit is passed the value stays 0, and that zero is reported if it differs
           // from the last value sent.
           updateProgressPercentage = ProgressCalculator.CalculateAsymptoticProgress(
-              DATA_TRANSPORT_PROGRESS_PART, 94.1, totalTimeDurationMilliSec, (WAIT_OPERATIONAL_TIME_OUT - extraProgress));
+              DATA_TRANSPORT_PROGRESS_PART, 94.1, totalTimeDurationMilliSec, (WAIT_OPERATIONAL_TIME_OUT - timeOutReduction));
         }
       }
 
@@ -847,10 +847,10 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
         {
           m_startEthernetCableRemovetime = DateTime.Now;
         }
-        DateTime now_1 = DateTime.Now;
-        TimeSpan spentTime_1 = now_1 - m_startEthernetCableRemovetime;
+        DateTime now = DateTime.Now;
+        TimeSpan spentTime = now - m_startEthernetCableRemovetime;
 
-        if (spentTime_1.TotalMilliseconds >= ETHERNET_CONNECTION_REMOVE_TIME_OUT)
+        if (spentTime.TotalMilliseconds >= ETHERNET_CONNECTION_REMOVE_TIME_OUT)
         {
           // The extra arguments are not used by this message's format.
           OcfHostInterface.LogError(
