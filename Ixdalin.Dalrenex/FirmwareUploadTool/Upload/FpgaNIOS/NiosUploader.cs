@@ -9,7 +9,6 @@ using Ixdalin.Dalrenex.Helpers;
 using Ixdalin.Dalrenex.Helpers.Tftp;
 using Oca.HostInterface.Interfaces;
 
-// ReSharper disable once CheckNamespace
 namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
 {
   public abstract class NiosUploader : BaseClass, IFirmwareUploadManagerUser
