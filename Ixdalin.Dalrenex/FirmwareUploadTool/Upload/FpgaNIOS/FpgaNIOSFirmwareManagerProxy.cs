@@ -65,10 +65,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
             }
 
             OcpMethodID ocpMethodID = new OcpMethodID(FPGANIOSFIRMWAREMANAGER_CLASSID, FPGANIOSFIRMWAREMANAGER_BEGINNIOSIMAGEUPDATE_METHODID);
-            byte[] result = null;
-            OcpStatus status = SendCommandWithResponse(ocpMethodID, data, out result);
-
-            return status;
+            return SendCommandWithResponse(ocpMethodID, data, out _);
         }
 
         public OcpStatus AddNIOSImageData(IPEndPoint ipEndPoint, String upgradeFileName)
@@ -76,9 +73,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
             byte[] ipAddress = ipEndPoint.Address.GetAddressBytes();
             // Only the address comes from ipEndPoint; the port always comes from
             // TftpServerHelper.ServerEndPoint.
-            OcpStatus status = AddNIOSImageData((byte)ipAddress.Length, ipAddress, (ushort)TftpServerHelper.ServerEndPoint.Port, upgradeFileName);
-
-            return status;
+            return AddNIOSImageData((byte)ipAddress.Length, ipAddress, (ushort)TftpServerHelper.ServerEndPoint.Port, upgradeFileName);
         }
 
         public OcpStatus AddNIOSImageData(byte tftpIpAddressLength,byte[] tftpIpAddress,ushort tftpPort, String upgradeFileName)
@@ -102,10 +97,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
             }
 
             OcpMethodID ocpMethodID = new OcpMethodID(FPGANIOSFIRMWAREMANAGER_CLASSID, FPGANIOSFIRMWAREMANAGER_ADDNIOSIMAGEDATA_METHODID);
-            byte[] result = null;
-            OcpStatus status = SendCommandWithResponse(ocpMethodID, data, out result);
-
-            return status;
+            return SendCommandWithResponse(ocpMethodID, data, out _);
         }
 
         public OcpStatus VerifyNIOSImage(UInt32 crc)
@@ -124,9 +116,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
             }
 
             OcpMethodID ocpMethodID = new OcpMethodID(FPGANIOSFIRMWAREMANAGER_CLASSID, FPGANIOSFIRMWAREMANAGER_VERIFYNIOSIMAGE_METHODID);
-            byte[] result = null;
-            OcpStatus status = SendCommandWithResponse(ocpMethodID, data, out result);
-            return status;
+            return SendCommandWithResponse(ocpMethodID, data, out _);
         }
 
         /// <summary>
@@ -148,9 +138,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
                 OcfHostInterface.LogError("Failed to send command in EndNIOSImageData");
             }
 
-            bool result = SendCommand(ocpMethodID, para);
-
-            return result;
+            return SendCommand(ocpMethodID, para);
         }
 
         public OcpNiosFirmwareManagerState GetState()

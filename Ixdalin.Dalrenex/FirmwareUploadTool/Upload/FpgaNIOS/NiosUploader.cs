@@ -212,7 +212,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
 
         OcfHostInterface.LogInfo("Starting {0} upload to {1}:{2}", ComponentType, HostOrIpAddress, Port);
 
-        OcfHostInterface.LogInfo("Starting {0} upload to {1}:{2}", (DalrenexComponent)(ushort)ComponentType, HostOrIpAddress, Port);
+        OcfHostInterface.LogInfo("Starting {0} upload to {1}:{2}", (DalrenexComponent)ComponentType, HostOrIpAddress, Port);
 
         // The full image length is announced before any data is offered, and the OCA branch
         // truncates it to uint.
@@ -552,9 +552,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
         }
         else
         {
-          // The comparison is made on the ushort values because this branch does not use the OCP
-          // component enum directly.
-          if ((ushort)OcpComponent.FPGA_NIOS2_Combined == ((ushort)ComponentType))
+          if (OcpComponent.FPGA_NIOS2_Combined == ComponentType)
           {
             m_uploadState = UploadState.WaitForStateOperational;
           }
@@ -595,8 +593,6 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
       var spentUpdateTime = now - m_startWaitUpdatingTime;
       if (spentUpdateTime.TotalMilliseconds <= WAIT_OPERATIONAL_TIME_OUT - timeOutReduction)
       {
-        spentUpdateTime = now - m_startWaitUpdatingTime;
-        var totalTimeDurationMilliSec = spentUpdateTime.TotalMilliseconds;
         var updateProgressPercentage = 0.0;
 
         if (OcpComponent.FPGA_NIOS2_Combined == ComponentType || OcpComponent.FPGA_NIOS1_Combined == ComponentType)
@@ -874,8 +870,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
 
         // The port is refreshed from discovery, since a restarted device can advertise a different
         // port.
-        ushort port = m_firmwareUploadManager.GetDevicePort(m_hostOrIpAddress);
-        Port = port;
+        Port = m_firmwareUploadManager.GetDevicePort(m_hostOrIpAddress);
 
         DateTime now = DateTime.Now;
 
@@ -1071,8 +1066,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
           {
             // After a failed attempt, the port is refreshed from discovery so the next poll tries
             // the currently advertised port.
-            ushort port = m_firmwareUploadManager.GetDevicePort(m_hostOrIpAddress);
-            Port = port;
+            Port = m_firmwareUploadManager.GetDevicePort(m_hostOrIpAddress);
           }
 
           return;
