@@ -788,7 +788,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
     }
 
     /// <summary>
-    /// Not called by any state shown here.
+    /// Not called by any state.
     /// </summary>
     private void Update_ProgressStatus()
     {
@@ -1180,7 +1180,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.FpgaNIOS
       {
         m_dataTransferFinishedState = e.State;
 
-        // The finished state and signal are recorded, though no shown state waits on them.
+        // The finished state and signal are recorded, though no state waits on them.
         if (!m_dataTransferFinished.Set())
         {
           OcfHostInterface.LogInfo("The data transfer finished event could not be signalled");
